@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PellaNo
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -111,9 +111,9 @@ namespace PellaNo
                 List<UnicastIPAddressInformation> addresses = [];
                 foreach (UnicastIPAddressInformation ip in SelectedAdapter.GetIPProperties().UnicastAddresses)
                 {
-                    // Addresses handed out by DHCP are left out, so " - " is shown for an adapter
-                    // running on a lease.
-                    if ((ip.Address.AddressFamily == AddressFamily.InterNetwork && ip.PrefixOrigin == PrefixOrigin.Manual) || ip.PrefixOrigin == PrefixOrigin.Manual)
+                    // Only IPv4 addresses that were set by hand or handed out by DHCP are kept, so
+                    // an adapter on a lease shows its leased address.
+                    if (ip.Address.AddressFamily == AddressFamily.InterNetwork && (ip.PrefixOrigin == PrefixOrigin.Manual || ip.PrefixOrigin == PrefixOrigin.Dhcp))
                     {
                         addresses.Add(ip);
                     }
@@ -121,12 +121,12 @@ namespace PellaNo
                 // Get IPv4 address and dhcp info
                 if (addresses.Count >= 1)
                 {
-                    // With several manual addresses, only the first is shown and compared to
+                    // With several such addresses, only the first is shown and compared to
                     // MelvonoIpAddress.
                     _ip4vAddress = addresses[0].Address.ToString();
                     _dhcp = addresses[0].PrefixOrigin == PrefixOrigin.Dhcp;
                 }
-                else  //(there is no manual address set)
+                else  //(there is no manual or DHCP IPv4 address)
                 {
                     _ip4vAddress = " - ";
                     _dhcp = ipv4Properties.IsDhcpEnabled;

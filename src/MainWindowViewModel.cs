@@ -186,7 +186,7 @@ namespace PellaNo
                 // Double quotes are removed because the name is placed inside a quoted netsh
                 // argument.
                 string safeAdapterName = adapterName.Replace("\"", "");
-                Process process = new();
+                using Process process = new();
                 ProcessStartInfo startInfo = new("netsh", $"interface ipv4 set address name=\"{safeAdapterName}\" static {MelvonoIpAddress} mask={MelvonoIpMask}");
                 // The "runas" verb, which brings up the elevation prompt, is only honoured when
                 // UseShellExecute is true. If the prompt is declined, Start throws a
@@ -194,7 +194,16 @@ namespace PellaNo
                 startInfo.UseShellExecute = true;
                 startInfo.Verb = "runas";
                 process.StartInfo = startInfo;
-                process.Start();
+                try
+                {
+                    process.Start();
+                }
+                catch (Win32Exception)
+                {
+                    // netsh did not run, so the adapter is unchanged: show its info again.
+                    OnSelectedAdapterChanged();
+                    return;
+                }
                 // Wait for netsh to finish so the rescan reads the new settings and not the old
                 // ones.
                 process.WaitForExit();
@@ -237,12 +246,21 @@ namespace PellaNo
                 AdapterInfoText = "";
                 string adapterName = SelectedAdapter.Name;
                 string safeAdapterName = adapterName.Replace("\"", "");
-                Process process = new();
+                using Process process = new();
                 ProcessStartInfo startInfo = new("netsh", $"interface ip set address name=\"{safeAdapterName}\" source=dhcp");
                 startInfo.UseShellExecute = true;
                 startInfo.Verb = "runas";
                 process.StartInfo = startInfo;
-                process.Start();
+                try
+                {
+                    process.Start();
+                }
+                catch (Win32Exception)
+                {
+                    // netsh did not run, so the adapter is unchanged: show its info again.
+                    OnSelectedAdapterChanged();
+                    return;
+                }
                 process.WaitForExit();
                 Application.Current.MainWindow.Activate();
                 ScanNetworkAdapters();

@@ -45,7 +45,7 @@ namespace PellaNo
             }
         }
         private string? _adapterInfoText;
-        string? _ip4vAddress = "";
+        string? _ipv4Address = "";
         public string? AdapterInfoText
         {
             get { return _adapterInfoText; }
@@ -123,12 +123,12 @@ namespace PellaNo
                 {
                     // With several such addresses, only the first is shown and compared to
                     // MelvonoIpAddress.
-                    _ip4vAddress = addresses[0].Address.ToString();
+                    _ipv4Address = addresses[0].Address.ToString();
                     _dhcp = addresses[0].PrefixOrigin == PrefixOrigin.Dhcp;
                 }
                 else  //(there is no manual or DHCP IPv4 address)
                 {
-                    _ip4vAddress = " - ";
+                    _ipv4Address = " - ";
                     _dhcp = ipv4Properties.IsDhcpEnabled;
                 }
                 // Get MAC address
@@ -146,10 +146,10 @@ namespace PellaNo
                                        $"ID: {SelectedAdapter.Id}\n" +
                                        $"MAC: {mac}\n" +
                                        $"DHCP: {(_dhcp ? ("Enabled") : ("Disabled"))}\n" +
-                                       $"IPv4 Address: {_ip4vAddress}\n");
+                                       $"IPv4 Address: {_ipv4Address}\n");
                 // The configure button stays off once the adapter already has the static address.
                 // Restore stays available for any selected adapter.
-                if (!_dhcp && _ip4vAddress == MelvonoIpAddress)
+                if (!_dhcp && _ipv4Address == MelvonoIpAddress)
                 {
                     sb.Append("\n\nOK: Configured for Melvono ECU\n");
                     EnableConfigButton = false;
@@ -214,7 +214,7 @@ namespace PellaNo
 
                 // The rescan builds new NetworkInterface objects, so the adapter is found again by
                 // Name. Going through the setter reruns OnSelectedAdapterChanged, which refreshes
-                // _dhcp and _ip4vAddress for the success check below. If no name matches, the
+                // _dhcp and _ipv4Address for the success check below. If no name matches, the
                 // selection stays null.
                 SelectedAdapter = null;
                 foreach (NetworkInterface ni in EthernetAdapters)
@@ -225,7 +225,7 @@ namespace PellaNo
                     }
                 }
 
-                if (!_dhcp && _ip4vAddress == MelvonoIpAddress)
+                if (!_dhcp && _ipv4Address == MelvonoIpAddress)
                 {
                     MessageBox.Show("Adapter config updated sucessfully.", "Configure Adapter", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
